@@ -5,10 +5,9 @@ namespace SourceGenerator.PublicComponents;
 
 
 /// <summary>
-/// Each derived type must be listed for polymorphic JSON to serialize it by its runtime type. Types
-/// without an attribute, such as ProjectNodeGVL and ProjectNodeDUT, cannot be handled
-/// polymorphically through this base. No type discriminator is given, so the attributes only allow
-/// serializing the derived properties and are not enough to deserialize back into a subtype.
+/// Each derived type must be listed for polymorphic JSON to serialize it by its runtime type. No
+/// type discriminator is given, so the attributes only allow serializing the derived properties and
+/// are not enough to deserialize back into a subtype.
 /// </summary>
 [JsonDerivedType(typeof(ProjectNodeFunction))]
 [JsonDerivedType(typeof(ProjectNodePOU))]
@@ -19,6 +18,8 @@ namespace SourceGenerator.PublicComponents;
 [JsonDerivedType(typeof(ProjectNodeTask))]
 [JsonDerivedType(typeof(ProjectNodeContainerInstanced))]
 [JsonDerivedType(typeof(ProjectNodePassiveComponent))]
+[JsonDerivedType(typeof(ProjectNodeGVL))]
+[JsonDerivedType(typeof(ProjectNodeDUT))]
 public abstract class ProjectNodeContainer
 {
     /// <summary>

@@ -33,7 +33,7 @@ public static class LoggerConstants
 /// <summary>
 /// Logging sink used by the library, with one method per severity.
 /// </summary>
-public interface ISourceGenLogger
+public interface ILogger
 {
     void Log(string message);
     void Warning(string message);

@@ -13,7 +13,6 @@ using System.Threading;
 using SourceGenerator.Domain.Logger;
 using SourceGenerator.Infrastructure.Project;
 using SourceGenerator.Infrastructure.Target;
-using SourceGenerator.Infrastructure.XML;
 using SourceGenerator.Properties;
 using SourceGenerator.PublicComponents.Exceptions;
 

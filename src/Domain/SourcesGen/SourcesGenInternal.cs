@@ -273,11 +273,10 @@ namespace SourceGenerator.Domain.SourcesGen
                 currentSectionInfo.has_link = OneMatch.ToString().ToLower().Contains("@l", StringComparison.CurrentCulture);
                 string section_name = OneMatch.ToString();
 
-                // This is the offset of the section name: two characters for "{%", the length of
-                // the unescaped prefix, and two more for its brackets. For example "{%[,]abc%}"
-                // gives 1+2+2 = 5, which points at 'a'. If the escaped prefix is longer than the
-                // unescaped one, the offset falls short.
-                int useful_part_index = currentSectionInfo.PrefixSeparator.Length + 2 + (isLivesDetectedPrefix ? 2 : 0);
+                // This is the offset of the section name: past "{%" and the prefix as the template
+                // writes it, up to its closing bracket. For example "{%[\n]abc%}" gives 6, which
+                // points at 'a'.
+                int useful_part_index = isLivesDetectedPrefix ? section_name.IndexOf(section_name[2] == '<' ? '>' : ']') + 1 : 2;
                 section_name = section_name[useful_part_index..]; //уберем {%[]
 
                 currentSectionInfo.link = CodeGenLinkType.Component;
@@ -1013,15 +1012,15 @@ namespace SourceGenerator.Domain.SourcesGen
         }
 
         /// <summary>
-        /// Keeps the values for which exactly one key of the sorted table starts with a quote
-        /// followed by code, the separator and components, and ends with that value.
+        /// Keeps the values for which exactly one key of the sorted table starts with code, the
+        /// separator and components, and ends with that value.
         /// SingleOrDefault throws if more than one key matches.
         /// </summary>
         private static List<string> AskComponentsSections(IEnumerable<string> source, IReadOnlyDictionary<string, IEnumerable<string>> allSection)
         {
             List<string> OutputListToBeFilled = [];
 
-            OutputListToBeFilled.AddRange(source.Where(OneSectionName => allSection.Keys.SingleOrDefault(x => x.StartsWith("\"code" + Path.DirectorySeparatorChar + "components") && x.EndsWith(OneSectionName)) != null) ?? []); //короткое подстановочное имя. ., которое характерно для компонент кодсгена
+            OutputListToBeFilled.AddRange(source.Where(OneSectionName => allSection.Keys.SingleOrDefault(x => x.StartsWith("code" + Path.DirectorySeparatorChar + "components") && x.EndsWith(OneSectionName)) != null) ?? []); //короткое подстановочное имя. ., которое характерно для компонент кодсгена
             return OutputListToBeFilled;
         }
 
@@ -1622,10 +1621,9 @@ namespace SourceGenerator.Domain.SourcesGen
                             }
                         }
 
-                        // Only keys that start with a quote followed by code and the separator
-                        // then components become output files; a name already in the bag is not
-                        // added twice.
-                        if (Section.Key.StartsWith("\"code" + Path.DirectorySeparatorChar + "components") && !parallelListOfSources.Any(x => x.Name == Section.Key))
+                        // Only keys that start with code, the separator and components become
+                        // output files; a name already in the bag is not added twice.
+                        if (Section.Key.StartsWith("code" + Path.DirectorySeparatorChar + "components") && !parallelListOfSources.Any(x => x.Name == Section.Key))
                         {
                             parallelListOfSources.Add(new SourceFile(Section.Key, new UTF8Encoding(true).GetBytes(CodevValue)));
                             if (debugEnabled)

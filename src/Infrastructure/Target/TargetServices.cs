@@ -12,7 +12,7 @@ using SourceGenerator.Domain.SourcesGen;
 
 public sealed class TargetServices
 {
-    private static readonly JsonSerializerOptions specificJsonOptions = new JsonSerializerOptions
+    internal static readonly JsonSerializerOptions specificJsonOptions = new JsonSerializerOptions
     {
         PropertyNameCaseInsensitive = true,
         AllowTrailingCommas = true,

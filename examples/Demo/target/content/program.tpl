@@ -1,0 +1,1 @@
+<prog_call>%instance_name%();</prog_call>

@@ -1,0 +1,1 @@
+<task_call>TASK %instance_name%;</task_call>
