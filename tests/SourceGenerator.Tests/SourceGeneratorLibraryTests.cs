@@ -1,3 +1,4 @@
+using SourceGenerator.Properties;
 using SourceGenerator.PublicComponents;
 using SourceGenerator.PublicComponents.Exceptions;
 using static SourceGenerator.Tests.ExampleTarget;
@@ -90,7 +91,7 @@ public class SourceGeneratorLibraryTests
         var library = await Load();
 
         var error = Assert.Throws<SourceGeneratorException>(() => library.MakeSources([.. Project(), Program("Loose")], Defines()));
-        Assert.Equal(Properties.Strings.CantLinkNodes, error.Message);
+        Assert.Equal(Strings.CantLinkNodes, error.Message);
     }
 
     [Theory]
@@ -100,15 +101,17 @@ public class SourceGeneratorLibraryTests
     public async Task MakeSources_RefusesAnInstanceNameUsedTwice(string where)
     {
         var library = await Load();
-        ProjectNodeContainer[] project = where switch
+        (ProjectNodeContainer[] Project, string Message) test = where switch
         {
-            "two tasks" => [Task("Fast", Program("Twice")), Task("Slow", Program("Twice"))],
-            "one task" => [Task("Fast", Program("Twice"), Program("Twice"))],
-            _ => [Module("Twice"), Module("Twice")],
+            "two tasks" => ([Task("Fast", Program("Twice")), Task("Slow", Program("Twice"))],
+                string.Format(Strings.MultiCallOneProgFromManyTasks, "Twice", "'Fast','Slow'")),
+            "one task" => ([Task("Fast", Program("Twice"), Program("Twice"))],
+                string.Format(Strings.MultiCallOneProgFromOneTask, "Twice", "Fast")),
+            _ => ([Module("Twice"), Module("Twice")], Strings.FoundDubledInstances + ":Twice"),
         };
 
-        var error = Assert.Throws<SourceGeneratorException>(() => library.MakeSources(project, Defines()));
-        Assert.Contains("Twice", error.Message);
+        var error = Assert.Throws<SourceGeneratorException>(() => library.MakeSources(test.Project, Defines()));
+        Assert.Equal(test.Message, error.Message);
     }
 
     [Fact]
