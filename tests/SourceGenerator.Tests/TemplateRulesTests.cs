@@ -114,4 +114,16 @@ public class TemplateRulesTests
 
         Assert.Equal("in: P.a := DI_1.DI[0];P.c := DI_1.DI[2];\nout: DI_1.DO[1] := P.b;DI_1.DO[2] := P.c;", main);
     }
+
+    [Fact]
+    public async Task LinkedChannel_TakesItsOwnSectionBeforeTheComponents()
+    {
+        string module = Read("content/di4.json").Replace("\"Name\": \"DI1\"", "\"Name\": \"DI1\", \"sections\": { \"sync_input\": \"sync_ch\" }");
+        string templates = Read("content/di4.tpl") + "<sync_ch>CH %var_name% <= %instance_name%.%channel_id%;</sync_ch>\n";
+        var library = await Load(("content/di4.json", module), ("content/di4.tpl", templates), ("code/main.st", "{%sync_input@Linput_var%}"));
+
+        string main = Text(library.MakeSources([Module("DI_1", Link(0, "P.a"), Link(1, "P.b"))], Defines()), "code/main.st");
+
+        Assert.Equal("P.a := DI_1.DI[0];CH P.b <= DI_1.1;", main);
+    }
 }

@@ -1218,17 +1218,13 @@ namespace SourceGenerator.Domain.SourcesGen
                 //Проверка на то, нужно ли извлекать его из переменных
                 string? section_name_value = null;
                 string? INeeded_from_instance = null;
-                // A value defined on the channel itself wins, and the component tree is searched
-                // only when the channel lacks it.
-                if (variableLinkInfo?.Channel_Data.sections?.TryGetValue(foundInSourceSection, out section_name_value) != true)
-                {
-                    //Нет, не нужно, переменная неинтересна
-                    section_name_value = TakeSectionThisLevelOrUpper(foundInSourceSection, CodeSections, fromInstanceDictionary?.AsReadOnly() ?? new Dictionary<string, string>().AsReadOnly(), variableLinkInfo, out INeeded_from_instance);
+                // The channel's own expanded section is read first, then the IO configuration's,
+                // then the component's and its parents'.
+                section_name_value = TakeSectionThisLevelOrUpper(foundInSourceSection, CodeSections, fromInstanceDictionary?.AsReadOnly() ?? new Dictionary<string, string>().AsReadOnly(), variableLinkInfo, out INeeded_from_instance);
 
-                    if (INeeded_from_instance != null)
-                    {
-                        tempDictionaryForSources["instance_name"] = INeeded_from_instance ?? tempDictionaryForSources["instance_name"];
-                    }
+                if (INeeded_from_instance != null)
+                {
+                    tempDictionaryForSources["instance_name"] = INeeded_from_instance ?? tempDictionaryForSources["instance_name"];
                 }
 
                 if (section_name_value != null)
