@@ -152,8 +152,8 @@ namespace SourceGenerator
             if (!Directory.Exists(DestinationDirectory))
                 Directory.CreateDirectory(DestinationDirectory);
             // Files are written in parallel and the call blocks until all finish; cancelling the
-            // token stops the wait with an OperationCanceledException.
-            Parallel.ForEachAsync(singleFiles, async (SourceFile OneSourceFile, CancellationToken t) =>
+            // token stops the writes and the wait with an OperationCanceledException.
+            Parallel.ForEachAsync(singleFiles, token, async (SourceFile OneSourceFile, CancellationToken t) =>
             {
                 // Source names use '/' as the folder separator and are mapped to the platform
                 // separator under the destination.

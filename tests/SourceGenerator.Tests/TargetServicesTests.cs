@@ -38,6 +38,22 @@ public class TargetServicesTests
     }
 
     [Fact]
+    public async Task LoadTargetFromZip_KeepsTheCodeWhenNothingIsExcluded()
+    {
+        string zip = ExampleTarget.Zip(("source_files.json", "{ \"source_files\": \"^code/\" }"));
+        try
+        {
+            var target = await LoadTargetFromZip(zip, new ConsoleSourceGenLogger());
+
+            Assert.Contains("code/main.st", target.SourceCodes.Keys);
+        }
+        finally
+        {
+            File.Delete(zip);
+        }
+    }
+
+    [Fact]
     public void StripComments_RemovesABlockComment()
     {
         Assert.Equal("a := 1; b := 2;", StripComments("a := 1; /* set\n a */ b := 2;"));

@@ -1,3 +1,4 @@
+using System.Globalization;
 using SourceGenerator.Domain.Logger;
 using SourceGenerator.Domain.SourcesGen;
 using SourceGenerator.Infrastructure.Project;
@@ -71,10 +72,11 @@ public class TemplateRulesTests
     {
         var visitor = new SourceGeneratorLeafVisitor([], null!, new Dictionary<string, string>(), new Dictionary<string, IEnumerable<ProjectNodeInternalProgramm>>(), default)
         {
-            _replace_dict = new() { ["size"] = "13", ["whole"] = "16" }
+            _replace_dict = new() { ["size"] = "13", ["whole"] = "16", ["index"] = "4", ["size(5)"] = "13" }
         };
 
         Assert.Equal("16|16|", visitor.ReplaceAlign("%align8.size%|%align8.whole%|%align8.none%"));
+        Assert.Equal("16", visitor.ReplaceAlign("%align8.size(^index+^)%"));
         Assert.Throws<SourceGeneratorException>(() => visitor.ReplaceAlign("%align3.size%"));
     }
 
@@ -88,15 +90,44 @@ public class TemplateRulesTests
         Assert.Equal("16#41,16#42,16#00,16#00", ValueToByteCodesConvert.MakeByteCode(values, "c", "string", 4)["bytecode(*).c"]);
     }
 
-    [Theory]
-    [InlineData("int", false, 2u)]
-    [InlineData("string", false, 80u)]
-    [InlineData("array [0..9] of int", true, 20u)]
-    public void Sizeof_OfAScalarAStringAndAnArray(string type, bool isArray, uint size)
+    [Fact]
+    public void ByteCodes_OfRealValuesInAnotherCulture()
     {
-        var result = IEC61131_Info.GetIEC61131_Sizeof(type, null);
+        var values = new Dictionary<string, string> { ["r"] = "1.5" };
+        var (culture, uiCulture) = (CultureInfo.CurrentCulture, CultureInfo.CurrentUICulture);
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        CultureInfo.CurrentUICulture = new CultureInfo("en-US");
+        try
+        {
+            Assert.Equal("16#00,16#00,16#C0,16#3F", ValueToByteCodesConvert.MakeByteCode(values, "r", "REAL", 4)["bytecode(*).r"]);
+            Assert.Equal("16#00,16#00,16#00,16#00,16#00,16#00,16#F8,16#3F", ValueToByteCodesConvert.MakeByteCode(values, "r", "LREAL", 8)["bytecode(*).r"]);
+        }
+        finally
+        {
+            (CultureInfo.CurrentCulture, CultureInfo.CurrentUICulture) = (culture, uiCulture);
+        }
+    }
+
+    [Theory]
+    [InlineData("int", null, false, 2u)]
+    [InlineData("string", null, false, 80u)]
+    [InlineData("array [0..9] of int", null, true, 20u)]
+    [InlineData("my_struct", 12, false, 12u)]
+    public void Sizeof_OfAScalarAStringAnArrayAndAGivenSize(string type, int? typeSize, bool isArray, uint size)
+    {
+        var result = IEC61131_Info.GetIEC61131_Sizeof(type, typeSize);
 
         Assert.Equal((isArray, size), (result.Item1, result.Item2));
+    }
+
+    [Fact]
+    public void TypeRange_OfAnUnsigned64BitType()
+    {
+        string? value = null, min = null, max = null;
+
+        SourceGeneratorLeafVisitor.GetTypeFromInternal("ulint", null, ref value, ref min, ref max);
+
+        Assert.Equal(("0", ulong.MaxValue.ToString()), (min, max));
     }
 
     [Fact]

@@ -9,17 +9,17 @@ namespace SourceGenerator.Domain.Logger
     {
         ///<inheritdoc/>
         public void Log(string message)
-            => Console.WriteLine("SrcGen(" + DateTime.Now.ToString("hh:mm:ss") + "):" + message);
+            => Console.WriteLine("SrcGen(" + DateTime.Now.ToString("HH:mm:ss") + "):" + message);
 
         ///<inheritdoc/>
         public void Log(string message, Exception exception)
-            => Console.WriteLine("SrcGen(" + DateTime.Now.ToString("hh:mm:ss") + "):" + message + " Exception:" + exception.ToString());
+            => Console.WriteLine("SrcGen(" + DateTime.Now.ToString("HH:mm:ss") + "):" + message + " Exception:" + exception.ToString());
 
         ///<inheritdoc/>
         public void Log(Message message)
             => Console.WriteLine(string.Format("SrcGen({0}: MESSAGE(Code:{1},Ser:{2},Cat:{3},Source:{4})=>{5}",
 
-                DateTime.Now.ToString("hh:mm:ss"),
+                DateTime.Now.ToString("HH:mm:ss"),
                 message.Code,
                 message.Servenity.ToString(),
                 message.Сategory.ToString(),

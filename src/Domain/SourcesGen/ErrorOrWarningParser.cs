@@ -30,12 +30,12 @@ public static partial class ErrorOrWarningParser
 
             var capture = theMatch.Groups[0].Captures[0];
             // 8 and 10 are the lengths of "{#error " and "{#warning ", so the code digits start
-            // right after the space.
+            // right after the space. A tag without digits has code 0.
             int startIndex = capture.Value.StartsWith("{#error") ? 8 : 10;
             int endIndex = capture.Value.IndexOf(',');
             Message errorOrWarning = new Message()
             {
-                Code = Int32.Parse(capture.Value[startIndex..endIndex]),
+                Code = Int32.TryParse(capture.Value[startIndex..endIndex], out int code) ? code : 0,
                 Servenity = startIndex == 8 ? Serverity.Error : Serverity.Warning,
                 Text = capture.Value[(endIndex + 1)..(capture.Value.Length - 2)],
                 InstanceName = instanceName,

@@ -66,7 +66,7 @@ internal static class IEC61131_Info
             throw new SourceGeneratorException(Strings.UnknownChannalTypeOrTypeSize);
 
         if (type_size == null)
-            switch ((type ?? "").ToLower())
+            switch ((type ?? "").ToLowerInvariant())
             {
                 case "bool":
                     return Tuple.Create(false, (uint)1, (type ?? "").ToLower(), -1, 1);
@@ -133,9 +133,8 @@ internal static class IEC61131_Info
                     // of int gives 2 * (1 + 9 - 0) = 20.
                     return Tuple.Create(true, (uint)(GetIEC61131_Sizeof(itb.Item4, null).Item2 * (1 + itb.Item3 - itb.Item2)), itb.Item4, itb.Item2, itb.Item3);
             }
-        // This is reached whenever type_size is given, because the size lookup runs only when no
-        // explicit size is passed.
-        throw new SourceGeneratorException(Strings.UnknownChannalTypeOrTypeSize);
+        // A given size is taken as it is, for a scalar of the given type.
+        return Tuple.Create(false, (uint)type_size, (type ?? "").ToLower(), -1, 1);
     }
 
 }

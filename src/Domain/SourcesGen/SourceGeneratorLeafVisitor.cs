@@ -50,7 +50,7 @@ namespace SourceGenerator.Domain.SourcesGen
             return _project_leafs.SingleOrDefault(x => x.Id == _id);
         }
 
-        [GeneratedRegex(@"\%align[0-9]+\.[a-zA-Z0-9_\.\(\)\^]+\%")]
+        [GeneratedRegex(@"\%align[0-9]+\.[a-zA-Z0-9_\.\(\)\^\+]+\%")]
         private static partial Regex AlignTag();
 
         [GeneratedRegex(@"\%bytecode\((\*|([0-9])+)\)\.")]
@@ -111,14 +111,15 @@ namespace SourceGenerator.Domain.SourcesGen
                     sourceText = sourceText.Remove(tag_info.Index, tag_info.Length);
                     continue;
                 }
-                // Alignment values must be even. An odd value stops generation with an exception
-                // instead of producing a wrong size.
-                if ((align % 2) != 0)
+                // Alignment values must be even, or 1 for no rounding. Another odd value stops
+                // generation with an exception instead of producing a wrong size.
+                if ((align % 2) != 0 && align != 1)
                     throw new SourceGeneratorException("Unexpected the align is odd!");
 
                 // Math.Log2 yields a whole shift count only when align is a power of two. For
-                // other even values, such as 6, the mask no longer matches the alignment.
-                UInt32 shl_mask = SHL_MASK(Convert.ToUInt32(Math.Log2(align)));
+                // other even values, such as 6, the mask no longer matches the alignment. Align 0
+                // takes no mask, as it is not rounded.
+                UInt32 shl_mask = align == 0 ? 0 : SHL_MASK(Convert.ToUInt32(Math.Log2(align)));
 
                 // Rounds rawSize up to the next multiple of a power-of-two align. For example,
                 // with align 8 and rawSize 13, (13 + 7) & 0xFFFFFFF8 = 16. A rawSize of 16 stays
@@ -239,13 +240,13 @@ namespace SourceGenerator.Domain.SourcesGen
             }
             Type? actType = null;
             // Reference and pointer types take the Int64 range.
-            if (in_type?.StartsWith("ref_to ") == true || in_type?.StartsWith("pointer to ") == true)
+            if (in_type?.StartsWith("ref_to ", StringComparison.OrdinalIgnoreCase) == true || in_type?.StartsWith("pointer to ", StringComparison.OrdinalIgnoreCase) == true)
             {
                 actType = typeof(Int64);
             }
             else
             {
-                actType = (in_type ?? "").ToLower() switch
+                actType = (in_type ?? "").ToLowerInvariant() switch
                 {
                     "bool" => typeof(Boolean),
 
@@ -263,9 +264,9 @@ namespace SourceGenerator.Domain.SourcesGen
 
                     "real" => typeof(float),
 
-                    "lword" => typeof(Int64),
+                    "lword" => typeof(UInt64),
                     "lint" => typeof(Int64),
-                    "ulint" => typeof(Int64),
+                    "ulint" => typeof(UInt64),
 
                     "lreal" => typeof(double),
 
@@ -327,7 +328,7 @@ namespace SourceGenerator.Domain.SourcesGen
             if (treatAsVariable)
                 LinkedVarOrValue = defautValue;
 
-            var type = (GetTypeFromInternal(typeIn, targetComponent, ref defautValue, ref theMin, ref theMax) ?? "").ToLower();
+            var type = (GetTypeFromInternal(typeIn, targetComponent, ref defautValue, ref theMin, ref theMax) ?? "").ToLowerInvariant();
 
             switch (type)
             {
@@ -1292,13 +1293,17 @@ namespace SourceGenerator.Domain.SourcesGen
                 string nameWithSlashes =  currentString.Substring(index_of_open + tag.Length, currentString.Length - (index_of_open + tag.Length));
 
                 // The part before the tag loses its last character, normally the separator, and
-                // then its last directory. For example, "a/b/%upper_dir%x" becomes "a/x". This
-                // needs at least one character before the tag.
+                // then its last directory. For example, "a/b/%upper_dir%x" becomes "a/x", and
+                // "a/%upper_dir%x" becomes "x". This needs at least one character before the tag.
                 currentString = currentString.Substring(0, index_of_open - 1);
                 var pos_of_upper = currentString.LastIndexOf(Path.DirectorySeparatorChar);
                 if (pos_of_upper != -1)
                 {
                     currentString = currentString.Substring(0, pos_of_upper) + Path.DirectorySeparatorChar + nameWithSlashes;
+                }
+                else
+                {
+                    currentString = nameWithSlashes;
                 }
             }
 

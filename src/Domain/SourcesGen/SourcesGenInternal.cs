@@ -1576,8 +1576,9 @@ namespace SourceGenerator.Domain.SourcesGen
             // Three sequential passes fill one ConcurrentBag: component sections, then target
             // source files, then binary content; each pass is blocked on with Wait(token), so a
             // pass finishes before the next starts and the lazily built tables above are complete
-            // before any worker reads them.
-            Parallel.ForEachAsync(AllComponentsSectionsList, async (OneComponentSectionsList, token) =>
+            // before any worker reads them. The component pass takes one component at a time, in
+            // list order, because each writes its expanded sections back where the others read.
+            Parallel.ForEachAsync(AllComponentsSectionsList, new ParallelOptions { MaxDegreeOfParallelism = 1 }, async (OneComponentSectionsList, token) =>
             {
                 await Task.Run(() =>
                 {
@@ -1683,10 +1684,10 @@ namespace SourceGenerator.Domain.SourcesGen
                 {
                     path = "";
                 }
-                // actual_keys is shared by all workers of this parallel pass, so each worker
-                // writes then reads the same entry.
-                actual_keys["path_to_file"] = path;
-                CodevValue = ReplaceTemplate2Value(CodevValue, actual_keys.AsReadOnly(), token);
+                // Each worker takes its own copy of actual_keys, so files in other folders can't
+                // change its path_to_file.
+                var file_keys = new Dictionary<string, string>(actual_keys) { ["path_to_file"] = path };
+                CodevValue = ReplaceTemplate2Value(CodevValue, file_keys.AsReadOnly(), token);
 
                 //Check if not replaced
                 CheckHasReplacedTags(s_code, CodevValue);

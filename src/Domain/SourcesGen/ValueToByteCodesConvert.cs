@@ -94,10 +94,10 @@ namespace SourceGenerator.Domain.SourcesGen
                         float dt_rea32 = 0;
                         if (inputType == "REAL")
                         {
-                            CultureInfo currentci = CultureInfo.CurrentUICulture;
-                            // A value written with "." is rewritten to the current UI culture's
-                            // currency decimal separator before parsing.
-                            if (!float.TryParse(value.Replace(".", currentci.NumberFormat.CurrencyDecimalSeparator), out dt_rea32)) dt_rea32 = 0x00;
+                            CultureInfo currentci = CultureInfo.CurrentCulture;
+                            // A value written with "." is rewritten to the decimal separator of the
+                            // culture that parses it.
+                            if (!float.TryParse(value.Replace(".", currentci.NumberFormat.NumberDecimalSeparator), out dt_rea32)) dt_rea32 = 0x00;
                             input = BitConverter.GetBytes(dt_rea32);
                         }
                         else
@@ -122,8 +122,8 @@ namespace SourceGenerator.Domain.SourcesGen
                         double dt_real64 = 0;
                         if (inputType == "LREAL")
                         {
-                            CultureInfo currentci = CultureInfo.CurrentUICulture;
-                            if (!double.TryParse(value.Replace(".", currentci.NumberFormat.CurrencyDecimalSeparator), out dt_real64)) dt_real64 = 0x00;
+                            CultureInfo currentci = CultureInfo.CurrentCulture;
+                            if (!double.TryParse(value.Replace(".", currentci.NumberFormat.NumberDecimalSeparator), out dt_real64)) dt_real64 = 0x00;
                             input = BitConverter.GetBytes(dt_real64);
                         }
                         else
@@ -164,7 +164,7 @@ namespace SourceGenerator.Domain.SourcesGen
 
             if (inputType == null) throw new Exception(Properties.Strings.UnknownChannalTypeOrTypeSize);
 
-            return inputType.ToLower() switch
+            return inputType.ToLowerInvariant() switch
             {
                 "sint" => true,
                 "int" => true,

@@ -248,13 +248,13 @@ namespace SourceGenerator.Infrastructure.Project
 
             var NewNodes = new List<ProjectNodeInternal>();
 #pragma warning disable CA2000
-            // The GVL instance name comes from GetHashCode, which is not stable across runs, so
-            // generated names can differ between builds. Nodes of any other type throw.
+            // A GVL is named after this instance and its place among the nodes, the same on every
+            // run. Nodes of any other type throw.
             standard!.Nodes?.ToList().ForEach(node => NewNodes.Add(node switch
             {
                 ProjectNodeProgram prg => new ProjectNodeInternalProgramm(prg, int.MaxValue, this),
                 ProjectNodePOU pou => new ProjectNodeInternalFileSource(pou, int.MaxValue, this),
-                ProjectNodeGVL gvl => new ProjectNodeInternalFileSource(gvl.Id, gvl.FileName, "gvl" + gvl.GetHashCode().ToString(), int.MaxValue, this),
+                ProjectNodeGVL gvl => new ProjectNodeInternalFileSource(gvl.Id, gvl.FileName, "gvl" + InstanceName + "_" + NewNodes.Count, int.MaxValue, this),
                 ProjectNodeTask tsk => new ProjectNodeInternalTask(tsk, int.MaxValue, this),
                 ProjectNodeStandart std => new ProjectNodeInternalStandart(std, int.MaxValue, this),
                 ProjectNodePassiveComponent pssv => new ProjectNodeInternalStandartInstanceless(pssv, int.MaxValue, this),
@@ -359,7 +359,7 @@ namespace SourceGenerator.Infrastructure.Project
                     ProjectNodeFunctionBlock fb => new ProjectNodeInternalFileSource(fb, int.MaxValue, this),
                     ProjectNodeFunction fb => new ProjectNodeInternalFileSource(fb, int.MaxValue, this),
                     ProjectNodeDUT dut => new ProjectNodeInternalFileSource(dut, int.MaxValue, this),
-                    ProjectNodeGVL gvl => new ProjectNodeInternalFileSource(gvl.Id, gvl.FileName, "gvl" + gvl.GetHashCode().ToString(), int.MaxValue, this),
+                    ProjectNodeGVL gvl => new ProjectNodeInternalFileSource(gvl.Id, gvl.FileName, "gvl" + InstanceName + "_" + NewNodes.Count, int.MaxValue, this),
                     ProjectNodeNamedGVL gvl => new ProjectNodeInternalFileSource(gvl, int.MaxValue, this),
                     ProjectNodeProgram prg => new ProjectNodeInternalProgramm(prg, int.MaxValue, this),
                     ProjectNodeTask tsk => new ProjectNodeInternalTask(tsk, int.MaxValue, this),

@@ -72,10 +72,9 @@ public sealed class TargetServices
 
     public static string StripComments(string code)
     {
-        string stripPattern = @"/(\/\/(.)*[\r\n|\n])|([\s|\t]*\/\*[\t|\s|\w|\W|\d|\.|\r|\n]*\*\/)|(\<[!%][ \r\n\t]*(--([^\-]|[\r\n]|-[^\-])*--[ \r\n\t%]*)\>)";
-        // "$1" keeps the first capture group, so text caught by the line-comment branch is written
-        // back and only the other branches are removed.
-        return Regex.Replace(code,stripPattern , "$1");
+        string stripPattern = @"(\/\/(.)*[\r\n|\n])|([\s|\t]*\/\*[\t|\s|\w|\W|\d|\.|\r|\n]*\*\/)|(\<[!%][ \r\n\t]*(--([^\-]|[\r\n]|-[^\-])*--[ \r\n\t%]*)\>)";
+        // Line comments, block comments and <!-- --> comments are all removed.
+        return Regex.Replace(code,stripPattern , "");
     }
 
     private static async Task<TargetLeaf> TargetLeafFromStream(string NameOfEntry, Stream SourceStream, CancellationToken cancellationToken)
@@ -246,10 +245,10 @@ public sealed class TargetServices
             predef =
                 await TargetJsonObjectLoader<PredefList>.LoadJsonObjectFromZip("source_files.json", archive, logger,
                     true);
-            // With no source_files.json both patterns are empty and match every name, so the
-            // exclusion also matches and no code/ entry passes the filter.
+            // With no source_files.json every code/ entry is taken: an empty pattern matches every
+            // name, and an absent or empty exclusion matches none.
             var fileOkRegExp = new Regex(predef?.source_files ?? "", RegexOptions.IgnoreCase|RegexOptions.Compiled);
-            var fileWrongRegExp = new Regex(  predef?.nosource_files ?? "", RegexOptions.IgnoreCase|RegexOptions.Compiled);
+            var fileWrongRegExp = new Regex(  string.IsNullOrEmpty(predef?.nosource_files) ? "(?!)" : predef.nosource_files, RegexOptions.IgnoreCase|RegexOptions.Compiled);
             var parallelOptions = new ParallelOptions
                 { MaxDegreeOfParallelism = 1 };
             await Parallel.ForEachAsync(archive.Entries.Where(
