@@ -48,10 +48,10 @@ public static partial class IfDefElseParser
         var capture = theMatch.Groups[0].Captures[0];
         // 9 and 8 are the lengths of "{#ifndef " and "{#ifdef ", so text is the symbol name that
         // sits before "#}".
-        var text = capture.Value.ToString().StartsWith("{#ifndef") ? capture.Value.ToString().Substring(9, capture.Value.ToString().IndexOf(@"#}") - 9) : capture.Value.ToString().Substring(8, capture.Value.ToString().IndexOf(@"#}") - 8);
-        if ((capture.Value.ToString().StartsWith("{#ifdef") && dict.ContainsKey(text))
+        var text = capture.Value.StartsWith("{#ifndef") ? capture.Value.Substring(9, capture.Value.IndexOf(@"#}") - 9) : capture.Value.Substring(8, capture.Value.IndexOf(@"#}") - 8);
+        if ((capture.Value.StartsWith("{#ifdef") && dict.ContainsKey(text))
              ||
-            (capture.Value.ToString().StartsWith("{#ifndef") && !dict.ContainsKey(text))
+            (capture.Value.StartsWith("{#ifndef") && !dict.ContainsKey(text))
            )
         {
             token.ThrowIfCancellationRequested();

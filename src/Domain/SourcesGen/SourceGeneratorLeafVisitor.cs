@@ -83,10 +83,10 @@ namespace SourceGenerator.Domain.SourcesGen
                 // The tag starts with "%align", which is 6 characters. So align_num is the text
                 // between those 6 characters and the first '.'. For example, "%align8.size(3)%"
                 // gives "8".
-                var align_num = tag_info.Value.ToString().Substring(6, tag_info.Value.ToString().IndexOf('.') - 6);
+                var align_num = tag_info.Value.Substring(6, tag_info.Value.IndexOf('.') - 6);
                 // value_name is everything after the first '.' up to, but not including, the
                 // closing '%'. For "%align8.size(3)%" this is "size(3)".
-                var value_name = tag_info.Value.ToString().Substring(tag_info.Value.ToString().IndexOf('.') + 1, tag_info.Value.ToString().Length - 2 - tag_info.Value.ToString().IndexOf('.'));
+                var value_name = tag_info.Value.Substring(tag_info.Value.IndexOf('.') + 1, tag_info.Value.Length - 2 - tag_info.Value.IndexOf('.'));
 
                 // The name may contain ^key^ arithmetic, for example "type_size(^index+^)". It is
                 // resolved before the lookup so that the resulting key matches entries in
@@ -165,9 +165,7 @@ namespace SourceGenerator.Domain.SourcesGen
             if (index_of_close - index_of_open - open_tag.Length < 0)
                 return "";
 
-            string retData = txt.Substring(index_of_open + open_tag.Length, index_of_close - index_of_open - open_tag.Length);
-
-            return retData;
+            return txt.Substring(index_of_open + open_tag.Length, index_of_close - index_of_open - open_tag.Length);
         }
 
         /// <summary>
@@ -460,7 +458,7 @@ namespace SourceGenerator.Domain.SourcesGen
             string? defValueVal = null;
             theMin = null;
             theMax = null;
-            default_value = (string?)default_value ?? defValueVal;
+            default_value = default_value ?? defValueVal;
             IEC61131TypeMinMax(theType, ref theMin, ref theMax, ref defValueVal);
             var theConcInternal = targetComponent?.Leaf.Component.InternalTypes?.SingleOrDefault(x => x?.TypeName == theType, null);
 
@@ -859,8 +857,6 @@ namespace SourceGenerator.Domain.SourcesGen
                     }
                     else
                     {
-                        _ = channel.Id;
-
                         ret = channel?.Id ?? ret;
                     }
                 }
@@ -911,7 +907,7 @@ namespace SourceGenerator.Domain.SourcesGen
 
             _replace_dict["name"] = visit_cash["name"];
 
-            _replace_dict["I"] = (visit_cash["instance"] = "" + nod?.InstanceNumber).ToString();
+            _replace_dict["I"] = visit_cash["instance"] = "" + nod?.InstanceNumber;
 
             var instanceLabel = "Not instanced of Id:" + (theCurComponent?.Leaf?.Component.Id ?? throw new SourceGeneratorException(Strings.Unknown_ID_ofComponent));
             if (nod is ProjectNodeInternalInstanced)

@@ -165,11 +165,8 @@ namespace SourceGenerator.Domain.SourcesGen
         /// </summary>
         internal static string SeparatorUnEscape(string InputSeparator)
         {
-            string separator = InputSeparator;
-
-            separator = separator[1..];
             //Вырезать " и [ ]
-            return Infrastructure.StringUnEscape.Unescape(separator[..^1]);
+            return Infrastructure.StringUnEscape.Unescape(InputSeparator[1..^1]);
         }
 
         //Вычленяет секции исходников
@@ -691,7 +688,6 @@ namespace SourceGenerator.Domain.SourcesGen
                     {
                         token.ThrowIfCancellationRequested();
 
-                        object? _2None = item["name"];
                         if (item["name"] == TheNameOfFirstInstance)
                         {
                             //отдельный случай если уже есть сущность
@@ -755,8 +751,8 @@ namespace SourceGenerator.Domain.SourcesGen
 
             // num_of and sum_of run once, before the section loop, so counts come from the section
             // values as they are before expansion.
-            sourceText = ReplaceNumOf(sourceText, (AllOtherExceptMyChildrenAndMyBrothers_in ?? []).Select(x => x).ToList().AsReadOnly(), token);
-            sourceText = ReplaceSumOf(sourceText, (AllOtherExceptMyChildrenAndMyBrothers_in ?? []).Select(x => x).ToList().AsReadOnly(), token);
+            sourceText = ReplaceNumOf(sourceText, (AllOtherExceptMyChildrenAndMyBrothers_in ?? []).ToList().AsReadOnly(), token);
+            sourceText = ReplaceSumOf(sourceText, (AllOtherExceptMyChildrenAndMyBrothers_in ?? []).ToList().AsReadOnly(), token);
 
             //k - strings , v - section with the same name
             string temp_src;
@@ -1798,7 +1794,6 @@ namespace SourceGenerator.Domain.SourcesGen
                            !(x.Parent is ProjectNodeInternalTask) &&
                            ProgramsAtTasks.Any(y => y is ProjectNodeInternalProgramm { InstanceName : { } n } && n.Equals((x as ProjectNodeInternalInstanced)?.InstanceName ?? ""))
                            ))
-               .Select(y => y)
                .Where(z => z != null);
 
             currentRoot?.SetNodes(NodesAfterRemove ?? []);

@@ -27,10 +27,9 @@ namespace SourceGenerator.Domain.SourcesGen
                                                                 uint TypeSizeBytes)
         {
             // A name missing from ReplacingDictionary is an error rather than a zero value.
-            if (!ReplacingDictionary.TryGetValue(SourceForPrefix, out string? SValue))
+            if (!ReplacingDictionary.TryGetValue(SourceForPrefix, out string? value))
                 throw new SourceGeneratorException(Properties.Strings.UnknownValueForCalcByteCode);
 
-            string value = SValue;
             bool IsSigned = IsSignedType(inputType);
             byte[] input;
             var AlldictVariable = new Dictionary<string, string>();
@@ -149,7 +148,7 @@ namespace SourceGenerator.Domain.SourcesGen
             }
             // Joins the per-byte values in the order they were added, e.g. "16#02,16#01".
             var str = "";
-            foreach (var a in AlldictVariable.Values) str += a.ToString() + ",";
+            foreach (var a in AlldictVariable.Values) str += a + ",";
             str = str[..(str.Length - 1)];
             // The combined entry is added after joining so it is not part of its own value.
             AlldictVariable["bytecode(*)." + SourceForPrefix] = str;

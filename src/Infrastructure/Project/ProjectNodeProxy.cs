@@ -148,10 +148,6 @@ namespace SourceGenerator.Infrastructure.Project
             Parent = the_parent;
         }
 
-        /// <summary>
-        /// The base constructor already sets the instance name; it is assigned again here with the
-        /// same value.
-        /// </summary>
         public ProjectNodeInternalPOU(
             ProjectNodePOU anyPou,
             int number = int.MaxValue,
@@ -164,7 +160,6 @@ namespace SourceGenerator.Infrastructure.Project
 
             Parent = the_parent;
             FileName = anyPou.FileName;
-            InstanceName = anyPou.InstanceName;
             // POU sources must be leaves; children are refused instead of being silently dropped.
             if (anyPou.Nodes?.Count > 0)
             {
@@ -217,14 +212,10 @@ namespace SourceGenerator.Infrastructure.Project
             : base(standard.Id, standard.InstanceName, _number)
 
         {
-            Id = standard.Id;
-            InstanceName = standard.InstanceName;
-
             Parent = the_parent;
 
-            // Copies two levels only: nested sub-properties become null. The null-conditional on
-            // standard has no effect here, because the base call already dereferenced it.
-            Properties = standard?.Properties?.Select(
+            // Copies two levels only: nested sub-properties become null.
+            Properties = standard.Properties?.Select(
                     static OneProperty => new PropertyDataForOneChannel
                     {
                         IdOfChannal = OneProperty.Id,
@@ -250,7 +241,7 @@ namespace SourceGenerator.Infrastructure.Project
 #pragma warning disable CA2000
             // A GVL is named after this instance and its place among the nodes, the same on every
             // run. Nodes of any other type throw.
-            standard!.Nodes?.ToList().ForEach(node => NewNodes.Add(node switch
+            standard.Nodes?.ToList().ForEach(node => NewNodes.Add(node switch
             {
                 ProjectNodeProgram prg => new ProjectNodeInternalProgramm(prg, int.MaxValue, this),
                 ProjectNodePOU pou => new ProjectNodeInternalFileSource(pou, int.MaxValue, this),
@@ -284,10 +275,9 @@ namespace SourceGenerator.Infrastructure.Project
             ProjectNodeInternal? the_parent = null)
             : base(standard.Id, _number)
         {
-            Id = standard.Id;
             Parent = the_parent;
 
-            Properties = standard?.Properties?.Select(
+            Properties = standard.Properties?.Select(
                     static OneProperty => new PropertyDataForOneChannel
                     {
                         IdOfChannal = OneProperty.Id,
@@ -331,7 +321,7 @@ namespace SourceGenerator.Infrastructure.Project
         {
             Parent = TheParent;
 
-            Properties = task?.Properties?.Select(
+            Properties = task.Properties?.Select(
                 static one_prop => new PropertyDataForOneChannel
                 {
                     Value = one_prop.Value,
@@ -353,7 +343,7 @@ namespace SourceGenerator.Infrastructure.Project
 #pragma warning disable CA2000
             // Unlike standard components, tasks accept function blocks, functions, data types and
             // named GVLs; passive components are rejected here.
-            task!.Nodes?.ToList().ForEach(
+            task.Nodes?.ToList().ForEach(
                 node => NewNodes.Add(node switch
                 {
                     ProjectNodeFunctionBlock fb => new ProjectNodeInternalFileSource(fb, int.MaxValue, this),

@@ -95,14 +95,7 @@ public sealed class TargetServices
         if (string.IsNullOrEmpty(id)) return null;
         return data?.Where(x => {
           if (x == null) return false;
-            TargetLeafAndTemlates Doda = x ?? new TargetLeafAndTemlates
-                {
-                    Leaf = new TargetLeaf
-                    {
-                        Component = new TargetComponent {Name = "1", Id = "1", Editor = "1", Description = "1"}
-                    }
-                };
-            return Doda.Leaf.Component.Id == id;
+            return x.Leaf.Component.Id == id;
         }).SingleOrDefault();
     }
 
@@ -166,8 +159,7 @@ public sealed class TargetServices
     {
         // Groups from the leaf's group section come first, then the component's own groups; a
         // missing id gives an empty list.
-        var tentative_result = (GetById(data, id)?.Leaf.Group?.Groups ?? [] ).Concat( GetById(data, id)?.Leaf.Component.Groups ?? []); 
-        return tentative_result?? [];
+        return (GetById(data, id)?.Leaf.Group?.Groups ?? [] ).Concat( GetById(data, id)?.Leaf.Component.Groups ?? []);
     }
     
     public static SourcesAndDefines ExtractDefines(string src)
@@ -233,7 +225,7 @@ public sealed class TargetServices
             {
                 Mode = FileMode.Open, 
                 Access = FileAccess.Read,
-                BufferSize = 32768 * 1,
+                BufferSize = 32768,
                 Options = FileOptions.Asynchronous
             };
 
@@ -359,14 +351,10 @@ public sealed class TargetServices
                             }
 
 
-                            var tmpstruct = new List<ComponentSourceContent>();
-                            tmpstruct.AddRange(LangSet.SelectMany(FrAll));
-                            var comp = tmpstruct;
-
                             LoadingTree.Add(new TargetLeafAndTemlates()
                             {
                                 Leaf = targetLeaf ?? throw new SourceGeneratorException(string.Format(Strings.UnknownFileContentOfTarget, component.FullName, "NullTarget")),
-                                FilesContent = comp.ToList<ComponentSourceContent>().AsReadOnly()
+                                FilesContent = LangSet.SelectMany(FrAll).ToList().AsReadOnly()
                             });
                         }
                     }
