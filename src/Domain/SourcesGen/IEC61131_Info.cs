@@ -11,7 +11,7 @@ internal static class IEC61131_Info
         from rest in Parse.LetterOrDigit.XOr(Parse.Char('_')).Many().Text()
         select first + rest;
 
-    private static readonly Parser<Tuple<bool, string, string, string>> array_declare2 =
+    private static readonly Parser<Tuple<bool, string, string, string>> array_declare =
         from adr in Parse.String("array").Token().Text()
         from openDelim in Parse.Char('[').Token()
         from startIndex in Parse.Digit.Many().Token().Text().Or(identifier)
@@ -30,7 +30,7 @@ internal static class IEC61131_Info
     {
         try
         {
-            var t = array_declare2.Parse(VarType);
+            var t = array_declare.Parse(VarType);
             if (t.Item1)
             {
                 if (Int32.TryParse(t.Item3, out int first_index) && Int32.TryParse(t.Item4, out int second_index) && first_index <= second_index)
@@ -124,14 +124,14 @@ internal static class IEC61131_Info
                     // and each is counted as 8 bytes.
                     if ((type ?? "").StartsWith("pointer", StringComparison.CurrentCultureIgnoreCase) || (type ?? "").StartsWith("ref_to", StringComparison.CurrentCultureIgnoreCase))
                         return Tuple.Create(false, (uint)8, (type ?? "").ToLower(), -1, 1);
-                    var itb = GetVarType(type ?? throw new SourceGeneratorException(Strings.UnexpectedNullForTypeInChannal));
+                    var declaredType = GetVarType(type ?? throw new SourceGeneratorException(Strings.UnexpectedNullForTypeInChannal));
                     // A plain identifier that is not a known type, such as a structure name, is
                     // counted as 4 bytes.
-                    if (!itb.Item1)
+                    if (!declaredType.Item1)
                         return Tuple.Create(false, (uint)4, (type ?? "").ToLower(), -1, 1); //not a struct or array. Something that we can't understand
                     // The array size is the element size times the element count, e.g. array[0..9]
                     // of int gives 2 * (1 + 9 - 0) = 20.
-                    return Tuple.Create(true, (uint)(GetIEC61131_Sizeof(itb.Item4, null).Item2 * (1 + itb.Item3 - itb.Item2)), itb.Item4, itb.Item2, itb.Item3);
+                    return Tuple.Create(true, (uint)(GetIEC61131_Sizeof(declaredType.Item4, null).Item2 * (1 + declaredType.Item3 - declaredType.Item2)), declaredType.Item4, declaredType.Item2, declaredType.Item3);
             }
         // A given size is taken as it is, for a scalar of the given type.
         return Tuple.Create(false, (uint)type_size, (type ?? "").ToLower(), -1, 1);

@@ -657,20 +657,20 @@ namespace SourceGenerator.Domain.SourcesGen
             if (!indexInited)
                 localInd = ChannelDataIterior.Id;
 
-            string? theMaxIntChanElCountde = null;
-            string? theMinIntChanElCountde = null;
+            string? theMaxOfChannel = null;
+            string? theMinOfChannel = null;
 
             string? defaultValueOfChannel = null;
 
             string? theType = (ChannelDataIterior?.type ?? oneConfiguration.Type) ?? throw new SourceGeneratorException(String.Format(Strings.NeedTheTypeOfChannal, ChannelDataIterior?.DisplayName ?? ChannelDataIterior?.Name ?? ("id:" + ChannelDataIterior?.Id)));
-            var my_type = GetTypeFromInternal(theType, targetComponent, ref defaultValueOfChannel, ref theMinIntChanElCountde, ref theMaxIntChanElCountde);
+            var my_type = GetTypeFromInternal(theType, targetComponent, ref defaultValueOfChannel, ref theMinOfChannel, ref theMaxOfChannel);
 
             // The limits and defaults are serialized and parsed once so that they can be stored as
             // JsonElement, the type ChannelData uses for min, max and defaultValue.
             var externalJson = new
             {
-                Min = theMinIntChanElCountde,
-                Max = theMaxIntChanElCountde,
+                Min = theMinOfChannel,
+                Max = theMaxOfChannel,
                 linkedDef = defaultValueOfChannel,
                 Def = (IsTreatAsVar(LinkForThisChannel?.Value) ? ((string?)(null)) : (LinkForThisChannel?.Value))
             };
@@ -680,7 +680,7 @@ namespace SourceGenerator.Domain.SourcesGen
             if (null != externalJson.linkedDef)
                 def_elem = jsonElemLocal.GetProperty("linkedDef");
 
-            var iec611_sizeof = IEC61131_Info.GetIEC61131_Sizeof(my_type, null).Item2;
+            var iec61131_sizeof = IEC61131_Info.GetIEC61131_Sizeof(my_type, null).Item2;
 
             var completeChannelData = new ChannelData()
             {
@@ -688,10 +688,10 @@ namespace SourceGenerator.Domain.SourcesGen
                 Name = ChannelDataIterior?.Name,
                 Id = ChannelDataIterior?.Id ?? -1,
                 Description = ChannelDataIterior?.Description,
-                type_size = ChannelDataIterior?.type_size ?? iec611_sizeof,
+                type_size = ChannelDataIterior?.type_size ?? iec61131_sizeof,
                 type = ChannelDataIterior?.type ?? oneConfiguration.Type,
-                min = ChannelDataIterior?.min ?? (theMinIntChanElCountde == null ? default(JsonElement?) : jsonElemLocal.GetProperty("Min")),
-                max = ChannelDataIterior?.max ?? (theMaxIntChanElCountde == null ? default(JsonElement?) : jsonElemLocal.GetProperty("Max")),
+                min = ChannelDataIterior?.min ?? (theMinOfChannel == null ? default(JsonElement?) : jsonElemLocal.GetProperty("Min")),
+                max = ChannelDataIterior?.max ?? (theMaxOfChannel == null ? default(JsonElement?) : jsonElemLocal.GetProperty("Max")),
                 default_mode = ChannelDataIterior?.default_mode,
                 fix_var_name = ChannelDataIterior?.fix_var_name,
                 subindex = uint.MaxValue,
@@ -881,15 +881,15 @@ namespace SourceGenerator.Domain.SourcesGen
             TargetLeafAndTemlates? tmp = GetTargetComponentByID(nod.Id) ?? throw new SourceGeneratorException(Strings.Unknown_ID_ofComponent);
             TargetTemplate leafTree = Target ?? throw new WrongTargetException();
 
-            var y = tmp?.Leaf.Component.Interfaces ?? Enumerable.Empty<string>().ToDictionary(x => x, x => x);
+            var componentInterfaces = tmp?.Leaf.Component.Interfaces ?? Enumerable.Empty<string>().ToDictionary(x => x, x => x);
 
             IReadOnlyDictionary<string, string> templeteCode;
-            foreach (var key in y.Keys)
+            foreach (var key in componentInterfaces.Keys)
             {
                 cancel.ThrowIfCancellationRequested();
 
                 var new_key = key.Replace("%name%", (tmp ?? throw new SourceGeneratorException(Strings.UnspecifiedName)).Leaf.Component.Name);
-                var new_value = y[key].Replace("%name%", (tmp ?? throw new SourceGeneratorException(Strings.UnspecifiedName)).Leaf.Component.Name);
+                var new_value = componentInterfaces[key].Replace("%name%", (tmp ?? throw new SourceGeneratorException(Strings.UnspecifiedName)).Leaf.Component.Name);
 
                 new_key = new_key.Replace("%I%", nod.InstanceNumber.ToString());
                 new_value = new_value.Replace("%I%", nod.InstanceNumber.ToString());
@@ -1183,7 +1183,7 @@ namespace SourceGenerator.Domain.SourcesGen
                             {
                                 ///делаем cписок извлекаемых из шаблона компонента автоматом элементов секции с именем    $ - не тег, а имя автомата. Распознаём часть имени автоматов в блоке шаблонов  $1 $2 $3 $4 $5 $N < - - последний элемент блока + 1
 
-                                var таг_автомата = 0;
+                                var tagNumber = 0;
                                 while (true)
                                 {
                                     cancel.ThrowIfCancellationRequested();
@@ -1194,19 +1194,19 @@ namespace SourceGenerator.Domain.SourcesGen
                                         Where(x => x?.TypeOfSource == SourceGenFileEnum.TEMPLATE).
                                         Select(y => y.Content)
                                     ) ?? ""
-                                    , file_section_value_arr[1] + таг_автомата);
+                                    , file_section_value_arr[1] + tagNumber);
 
                                     // Sections ending in '$' read numbered tags tag0, tag1 and so
                                     // on until one is missing or empty. 10000 caps the count.
-                                    if (matchedSection == "" || таг_автомата > 10000)
+                                    if (matchedSection == "" || tagNumber > 10000)
                                         break;
-                                    actual_sections["origin." + file_section + таг_автомата] =
+                                    actual_sections["origin." + file_section + tagNumber] =
                                         matchedSection;
-                                    actual_sections[file_section + таг_автомата] =
+                                    actual_sections[file_section + tagNumber] =
                                     ReplaceTemplate2Value(
                                         matchedSection
                                         );
-                                    таг_автомата++;
+                                    tagNumber++;
                                 }
                             }
                             else

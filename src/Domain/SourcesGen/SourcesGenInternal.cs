@@ -50,7 +50,7 @@ namespace SourceGenerator.Domain.SourcesGen
 
         public TargetTemplate? Target { get; set; }
 
-        private readonly Dictionary<string, string> EmptyStringDictionry = [];
+        private readonly Dictionary<string, string> EmptyStringDictionary = [];
 
         /// <summary>
         /// Replaces every %key% with its value, then applies the if-def rules of this level with
@@ -627,7 +627,7 @@ namespace SourceGenerator.Domain.SourcesGen
         //фактически метод обрабатывает случай исходников без тэгов ссылки, но используется рекурсивно
         internal string ReplaceCodeSection(string current_task, string? current_instance, int numberAtInSources, string InputSectionName, bool isTask, string sourceText, ref List<Dictionary<string, string>> InSourcesCodeSections, ISourceGenLogger? logger = null, CancellationToken token = default)
         {
-            Dictionary<string, string> curretDictionaryOFSesstions = (numberAtInSources >= 0 && numberAtInSources < InSourcesCodeSections.Count) ? InSourcesCodeSections[numberAtInSources] : EmptyStringDictionry;
+            Dictionary<string, string> currentDictionaryOfSections = (numberAtInSources >= 0 && numberAtInSources < InSourcesCodeSections.Count) ? InSourcesCodeSections[numberAtInSources] : EmptyStringDictionary;
 
             var stopwatch = new System.Diagnostics.Stopwatch();
             stopwatch.Start();
@@ -636,7 +636,7 @@ namespace SourceGenerator.Domain.SourcesGen
             // sections; otherwise everything except the current instance's siblings and their
             // subtrees.
             ReadOnlyCollection<Dictionary<string, string>> AllOtherExceptMyChildrenAndMyBrothers = current_instance is null ?
-                new List<Dictionary<string, string>>() { curretDictionaryOFSesstions }.AsReadOnly() :
+                new List<Dictionary<string, string>>() { currentDictionaryOfSections }.AsReadOnly() :
                     (isTask ? InSourcesCodeSections.AsReadOnly() : GetAllExceptBrothersAndTheirsChildren(current_instance, InSourcesCodeSections, token));
 
             if (string.IsNullOrEmpty(sourceText))
@@ -1033,7 +1033,7 @@ namespace SourceGenerator.Domain.SourcesGen
             ArgumentNullException.ThrowIfNull(sectionInfoFoundAtSource);
 
             //Output string
-            string OugVal = "";
+            string OutputValue = "";
 
             // channel_id and index default to 0 when there is no link. index prefers the link's
             // Index, then the channel id.
@@ -1128,8 +1128,8 @@ namespace SourceGenerator.Domain.SourcesGen
 
                 if (variableLinkInfo == null)
                 {
-                    OugVal = "(* Unknown variable for " + foundInSourceSection + "*)";
-                    return OugVal;
+                    OutputValue = "(* Unknown variable for " + foundInSourceSection + "*)";
+                    return OutputValue;
                 }
 
                 //Копию словаря, чтобы не портить оригинал !
@@ -1205,10 +1205,10 @@ namespace SourceGenerator.Domain.SourcesGen
                             tempDictionaryForSources["instance_name"] = from_instance ?? tempDictionaryForSources["instance_name"];
                         }
 
-                        OugVal += ReplaceTemplate2Value(valIntermediate ?? "(* undefined section " + section_name_for_split + " *)", tempDictionaryForSources.AsReadOnly(), token);
+                        OutputValue += ReplaceTemplate2Value(valIntermediate ?? "(* undefined section " + section_name_for_split + " *)", tempDictionaryForSources.AsReadOnly(), token);
                     }
 
-                    return OugVal + ReplaceTemplate2Value(sectionInfoFoundAtSource.PostfixSeparator, tempDictionaryForSources.AsReadOnly(), token);
+                    return OutputValue + ReplaceTemplate2Value(sectionInfoFoundAtSource.PostfixSeparator, tempDictionaryForSources.AsReadOnly(), token);
                 }
 
                 //Проверка на то, нужно ли извлекать его из переменных
@@ -1237,7 +1237,7 @@ namespace SourceGenerator.Domain.SourcesGen
                 {
                     // For a unique split, the first set of sections found in list order is used.
                     // The value may be replaced below when descent is also set.
-                    OugVal = AskSplittedSection(CodeSections ?? [], sectionInfoFoundAtSource.sections2values.Keys, templatePostfixSeparator, needLastSeparator, false, true, token);
+                    OutputValue = AskSplittedSection(CodeSections ?? [], sectionInfoFoundAtSource.sections2values.Keys, templatePostfixSeparator, needLastSeparator, false, true, token);
                 }
 
                 if (sectionInfoFoundAtSource.is_descent)
@@ -1252,7 +1252,7 @@ namespace SourceGenerator.Domain.SourcesGen
                         // Distinct removes repeated values and keeps the first occurrence, so
                         // per-element separators are indexed after deduplication.
                         finalList.AddRange(valsList.Distinct());
-                        OugVal = ApplyPragmaList(finalList, ApplyContextSeparator(templatePrefixSeparator, finalList.Count, this.DescendedSortedSectionsDictionary, token), ApplyContextSeparator(templatePostfixSeparator, finalList.Count, this.DescendedSortedSectionsDictionary, token), needFirstSeparator, needLastSeparator);
+                        OutputValue = ApplyPragmaList(finalList, ApplyContextSeparator(templatePrefixSeparator, finalList.Count, this.DescendedSortedSectionsDictionary, token), ApplyContextSeparator(templatePostfixSeparator, finalList.Count, this.DescendedSortedSectionsDictionary, token), needFirstSeparator, needLastSeparator);
                     }
                 }
                 else
@@ -1266,7 +1266,7 @@ namespace SourceGenerator.Domain.SourcesGen
                         List<string?>? finalList = [];
                         finalList.AddRange(valsList.Distinct());
 
-                        OugVal = ApplyPragmaList(finalList, ApplyContextSeparator(templatePrefixSeparator, finalList.Count, AscendedSortedSectionsDictionary, token), ApplyContextSeparator(templatePostfixSeparator, finalList.Count, AscendedSortedSectionsDictionary, token), needFirstSeparator, needLastSeparator);
+                        OutputValue = ApplyPragmaList(finalList, ApplyContextSeparator(templatePrefixSeparator, finalList.Count, AscendedSortedSectionsDictionary, token), ApplyContextSeparator(templatePostfixSeparator, finalList.Count, AscendedSortedSectionsDictionary, token), needFirstSeparator, needLastSeparator);
                     }
 
                 }
@@ -1275,7 +1275,7 @@ namespace SourceGenerator.Domain.SourcesGen
             {
                 if (sectionInfoFoundAtSource.has_split)
                 {
-                    OugVal = AskSplittedSection(CodeSections ?? [], sectionInfoFoundAtSource.sections2values.Keys, templatePostfixSeparator, needLastSeparator, false, true, token);
+                    OutputValue = AskSplittedSection(CodeSections ?? [], sectionInfoFoundAtSource.sections2values.Keys, templatePostfixSeparator, needLastSeparator, false, true, token);
                 }
                 else
                 {
@@ -1300,7 +1300,7 @@ namespace SourceGenerator.Domain.SourcesGen
             {
                 if (sectionInfoFoundAtSource.has_split)
                 {
-                    OugVal = AskSplittedSection(CodeSections ?? [], sectionInfoFoundAtSource.sections2values.Keys, templatePostfixSeparator, needLastSeparator, true, false, token);
+                    OutputValue = AskSplittedSection(CodeSections ?? [], sectionInfoFoundAtSource.sections2values.Keys, templatePostfixSeparator, needLastSeparator, true, false, token);
                 }
                 else
                 {
@@ -1310,7 +1310,7 @@ namespace SourceGenerator.Domain.SourcesGen
                     {
                         List<string?>? valsList = (!sectionInfoFoundAtSource.has_path) ? [.. retval] : AskComponentsSections([.. retval], this.DescendedSortedSectionsDictionary);
 
-                        OugVal = ApplyPragmaList(valsList, ApplyContextSeparator(templatePrefixSeparator, valsList.Count, this.DescendedSortedSectionsDictionary, token), ApplyContextSeparator(templatePostfixSeparator, valsList.Count, this.DescendedSortedSectionsDictionary, token), needFirstSeparator, needLastSeparator);
+                        OutputValue = ApplyPragmaList(valsList, ApplyContextSeparator(templatePrefixSeparator, valsList.Count, this.DescendedSortedSectionsDictionary, token), ApplyContextSeparator(templatePostfixSeparator, valsList.Count, this.DescendedSortedSectionsDictionary, token), needFirstSeparator, needLastSeparator);
                     }
                 }
 
@@ -1320,7 +1320,7 @@ namespace SourceGenerator.Domain.SourcesGen
             {
                 if (sectionInfoFoundAtSource.has_split)
                 {
-                    OugVal = AskSplittedSection(CodeSections ?? [], sectionInfoFoundAtSource.sections2values.Keys, templatePostfixSeparator, needLastSeparator, false, false, token);
+                    OutputValue = AskSplittedSection(CodeSections ?? [], sectionInfoFoundAtSource.sections2values.Keys, templatePostfixSeparator, needLastSeparator, false, false, token);
                 }
                 else
                 {
@@ -1330,12 +1330,12 @@ namespace SourceGenerator.Domain.SourcesGen
                     {
                         List<string?>? valsList = (!sectionInfoFoundAtSource.has_path) ? [.. retval] : AskComponentsSections(retval, AscendedSortedSectionsDictionary);
 
-                        OugVal = ApplyPragmaList(valsList, ApplyContextSeparator(templatePrefixSeparator, valsList.Count, AscendedSortedSectionsDictionary, token), ApplyContextSeparator(templatePostfixSeparator, valsList.Count, AscendedSortedSectionsDictionary, token), needFirstSeparator, needLastSeparator);
+                        OutputValue = ApplyPragmaList(valsList, ApplyContextSeparator(templatePrefixSeparator, valsList.Count, AscendedSortedSectionsDictionary, token), ApplyContextSeparator(templatePostfixSeparator, valsList.Count, AscendedSortedSectionsDictionary, token), needFirstSeparator, needLastSeparator);
                     }
                 }
             }
 
-            return OugVal;
+            return OutputValue;
         }
 
         /// <summary>
@@ -1396,7 +1396,7 @@ namespace SourceGenerator.Domain.SourcesGen
 
 
         [GeneratedRegex(@"\^[a-zA-z0-9_]+\^")]
-        private static partial Regex RegExTagInColpaki();
+        private static partial Regex RegExTagInCarets();
 
         /// <summary>
         /// Throws if any %tag% or ^tag^ is left in the text, naming the file and the first leftover
@@ -1404,7 +1404,7 @@ namespace SourceGenerator.Domain.SourcesGen
         /// </summary>
         private static void CheckHasReplacedTags(string filename, string src)
         {
-            //test not-found colpaki tags 
+            //test not-found caret tags 
             {
                 Match? k = RegExTagInPercent().Match(src);
                 if (k.Success)
@@ -1414,7 +1414,7 @@ namespace SourceGenerator.Domain.SourcesGen
             }
 
             {
-                Match? k = RegExTagInColpaki().Match(src);
+                Match? k = RegExTagInCarets().Match(src);
                 if (k.Success)
                 {
                     throw new SourceGeneratorException(string.Format(Strings.ErrorNotFullReplacedTags, k.Value, filename));
@@ -1893,16 +1893,16 @@ namespace SourceGenerator.Domain.SourcesGen
             Logger?.Log(Strings.SourceGenStarts);
 
             var RangeAsList = SortNodesTasksGoTop(projectLeafs);
-            ProjectNodeInternalInstanced? IndasedtedRoot = RangeAsList.FirstOrDefault() as ProjectNodeInternalInstanced;
-            IEnumerable<ProjectNodeInternalTask>? taskCollection = IndasedtedRoot?.Nodes?.Where(x => x is ProjectNodeInternalTask)
+            ProjectNodeInternalInstanced? instancedRoot = RangeAsList.FirstOrDefault() as ProjectNodeInternalInstanced;
+            IEnumerable<ProjectNodeInternalTask>? taskCollection = instancedRoot?.Nodes?.Where(x => x is ProjectNodeInternalTask)
                     .Select(x => x as ProjectNodeInternalTask);
-            foreach (ProjectNodeInternalTask? instance0fTask in taskCollection ?? [])
+            foreach (ProjectNodeInternalTask? oneTask in taskCollection ?? [])
             {
-                var rep_colpak = (instance0fTask.Nodes?.Select(x => (x as ProjectNodeInternalInstanced)?.InstanceName ?? "").Where(x => !string.IsNullOrEmpty(x)) ?? []).Repeated() ?? [];
+                var repeatedInstances = (oneTask.Nodes?.Select(x => (x as ProjectNodeInternalInstanced)?.InstanceName ?? "").Where(x => !string.IsNullOrEmpty(x)) ?? []).Repeated() ?? [];
 
-                if (rep_colpak.Any())
+                if (repeatedInstances.Any())
                 {
-                    throw new SourceGeneratorException(string.Format(Strings.MultiCallOneProgFromOneTask, rep_colpak.First(), instance0fTask?.InstanceName));
+                    throw new SourceGeneratorException(string.Format(Strings.MultiCallOneProgFromOneTask, repeatedInstances.First(), oneTask?.InstanceName));
                 }
             }
 
@@ -1925,11 +1925,11 @@ namespace SourceGenerator.Domain.SourcesGen
             }
 
             //Check the multi-using the same instance of program at different tasks
-            foreach (string ReverceKeyDirOfDependenceMultiTasks in instances_of_programs_from_tasks.Keys)
+            foreach (string programInstance in instances_of_programs_from_tasks.Keys)
             {
-                if (instances_of_programs_from_tasks[ReverceKeyDirOfDependenceMultiTasks].Count > 1)
+                if (instances_of_programs_from_tasks[programInstance].Count > 1)
                 {
-                    throw new SourceGeneratorException(string.Format(Strings.MultiCallOneProgFromManyTasks, ReverceKeyDirOfDependenceMultiTasks, "'" + string.Join("','", (instances_of_programs_from_tasks[ReverceKeyDirOfDependenceMultiTasks])) + "'"));
+                    throw new SourceGeneratorException(string.Format(Strings.MultiCallOneProgFromManyTasks, programInstance, "'" + string.Join("','", (instances_of_programs_from_tasks[programInstance])) + "'"));
                 }
             }
 
@@ -1964,10 +1964,10 @@ namespace SourceGenerator.Domain.SourcesGen
 
             int iteratorTask = 0;
             int iteratorProgramm = 0;
-            var leafsSav = new VisitHelper(token).VisitAll(Target ?? throw new WrongTargetException(Strings.GotTheNullTarget), RangeAsList.First(), visitor, [], false, ref iteratorTask, ref iteratorProgramm);
+            var visitedSections = new VisitHelper(token).VisitAll(Target ?? throw new WrongTargetException(Strings.GotTheNullTarget), RangeAsList.First(), visitor, [], false, ref iteratorTask, ref iteratorProgramm);
 
             Logger?.Log("Генерация файлов");
-            return SaveAllSources(leafsSav, enviroment, token);
+            return SaveAllSources(visitedSections, enviroment, token);
         }
 
         [GeneratedRegex("%[a-zA-Z0-9_\\(\\)]+%")]
@@ -2089,12 +2089,12 @@ namespace SourceGenerator.Domain.SourcesGen
                     // and keeps the children collected here.
                     if (projectLeafs?.Where(x => x.Id == CurrentRoot.Leaf.Component.Id).Any() == true)
                     {
-                        ProjectNodeContainer? Tsk = projectLeafs?.Where(x => x.Id == CurrentRoot.Leaf.Component.Id)?.First();
-                        Tsk ??= new ProjectNodeStandart() { Id = "::nonono", InstanceName = "nononon" };
-                        ProjectNodeInternal TaskGen = ProjectNodeToProjectNodeInternal(Tsk, null);
-                        (TaskGen as ProjectNodeInternalInstanced)?.SetNodes(returnChildrenList);
-                        _ = projectLeafs?.Remove(Tsk);
-                        return TaskGen;
+                        ProjectNodeContainer? userNode = projectLeafs?.Where(x => x.Id == CurrentRoot.Leaf.Component.Id)?.First();
+                        userNode ??= new ProjectNodeStandart() { Id = "::nonono", InstanceName = "nononon" };
+                        ProjectNodeInternal userNodeInternal = ProjectNodeToProjectNodeInternal(userNode, null);
+                        (userNodeInternal as ProjectNodeInternalInstanced)?.SetNodes(returnChildrenList);
+                        _ = projectLeafs?.Remove(userNode);
+                        return userNodeInternal;
                     }
                     else
                     {
@@ -2155,12 +2155,12 @@ namespace SourceGenerator.Domain.SourcesGen
 
             if (projectLeafs?.Where(x => x.Id == CurrentRoot.Leaf.Component.Id).Any() == true)
             {
-                ProjectNodeContainer? Tsk = projectLeafs?.Where(x => x.Id == CurrentRoot.Leaf.Component.Id)?.First();
-                Tsk ??= new ProjectNodeStandart() { Id = "::nonono", InstanceName = "nononon" };
-                ProjectNodeInternal TaskGen = ProjectNodeToProjectNodeInternal(Tsk, null);
-                _ = projectLeafs?.Remove(Tsk);
+                ProjectNodeContainer? userNode = projectLeafs?.Where(x => x.Id == CurrentRoot.Leaf.Component.Id)?.First();
+                userNode ??= new ProjectNodeStandart() { Id = "::nonono", InstanceName = "nononon" };
+                ProjectNodeInternal userNodeInternal = ProjectNodeToProjectNodeInternal(userNode, null);
+                _ = projectLeafs?.Remove(userNode);
 
-                return TaskGen;
+                return userNodeInternal;
             }
             else
             {
@@ -2232,7 +2232,7 @@ namespace SourceGenerator.Domain.SourcesGen
         private static List<ProjectNodeInternal>? ImplementLeafsFromUserSubTree(TargetLeafAndTemlates CurrentRoot, Connector connector, IEnumerable<TargetLeafAndTemlates> TargetLeafsData, ref List<ProjectNodeContainer> projectLeafs)
         {
             //Проверка на вакантность слотов
-            var RetPorjectList = new List<ProjectNodeInternal>();
+            var RetProjectList = new List<ProjectNodeInternal>();
             var DeleteFromProjectList = new List<ProjectNodeContainer>();
             //Расставляем всех кто подключается к слотам в нашем компоненте
             foreach (ProjectNodeContainer? thenode in projectLeafs)
@@ -2240,42 +2240,42 @@ namespace SourceGenerator.Domain.SourcesGen
                 //Дочерний компонент может протянуть связь 
                 if (TargetServices.CanDirectLink(CurrentRoot.Leaf.Component.Id, connector, thenode.Id, TargetLeafsData))
                 {
-                    RetPorjectList.Add(ProjectNodeToProjectNodeInternal(thenode));
+                    RetProjectList.Add(ProjectNodeToProjectNodeInternal(thenode));
                     DeleteFromProjectList.Add(thenode);
                 }
                 else
                 {
                     //внучек может подключить через родителя
-                    TargetLeafAndTemlates? BeetweenComponent = TargetServices.GetParentByVisuID(TargetLeafsData, thenode.VisuId ?? "::nonono");
+                    TargetLeafAndTemlates? BetweenComponent = TargetServices.GetParentByVisuID(TargetLeafsData, thenode.VisuId ?? "::nonono");
                     //offset создание промежуточного уровня 
-                    if (BeetweenComponent != null)
+                    if (BetweenComponent != null)
                     {
                         //берём кто отвечает 1000000_2_1, возвращает 1000000_2, чтобы проверить,  потомсу что они тоже могут проткунуть связь
                         bool even; string? op; bool load_as_single_task_component;
-                        if (TargetServices.CanDirectLink(CurrentRoot.Leaf.Component.Id, connector, BeetweenComponent?.Leaf.Component.Id ?? "::nonono", TargetLeafsData) &&
-                            TargetServices.TakeLink(CurrentRoot.Leaf.Component.Id, BeetweenComponent?.Leaf.Component.Id ?? "::nonono", TargetLeafsData, out even, out op, out load_as_single_task_component) != "")
+                        if (TargetServices.CanDirectLink(CurrentRoot.Leaf.Component.Id, connector, BetweenComponent?.Leaf.Component.Id ?? "::nonono", TargetLeafsData) &&
+                            TargetServices.TakeLink(CurrentRoot.Leaf.Component.Id, BetweenComponent?.Leaf.Component.Id ?? "::nonono", TargetLeafsData, out even, out op, out load_as_single_task_component) != "")
                         {
                             //даже если он есть мы добавим еще одного будет не определен при номере инстанса 1000000 ct version, for dxception
-                            ProjectNodeInternal? dealer = RetPorjectList.Where(x => x.Id == BeetweenComponent?.Leaf.Component.Id).FirstOrDefault();
+                            ProjectNodeInternal? existingBetweenNode = RetProjectList.Where(x => x.Id == BetweenComponent?.Leaf.Component.Id).FirstOrDefault();
 
-                            ProjectNodeInternal? forAdd1 = dealer ?? new ProjectNodeInternalStandart
+                            ProjectNodeInternal? betweenNode = existingBetweenNode ?? new ProjectNodeInternalStandart
                             {
-                                Id = BeetweenComponent?.Leaf.Component.Id ?? "",
-                                InstanceName = BeetweenComponent?.Leaf.Component.Name + (1000000),
+                                Id = BetweenComponent?.Leaf.Component.Id ?? "",
+                                InstanceName = BetweenComponent?.Leaf.Component.Name + (1000000),
                                 InstanceNumber = 1000000,
                                 Nodes = [],
                             };
 
-                            List<ProjectNodeInternal>? ProperSon = (forAdd1 as ProjectNodeInternalInstanced)?.Nodes?.ToList();
-                            if (!(ProperSon != null))
+                            List<ProjectNodeInternal>? betweenNodeChildren = (betweenNode as ProjectNodeInternalInstanced)?.Nodes?.ToList();
+                            if (!(betweenNodeChildren != null))
                             {
-                                ProperSon = [];
+                                betweenNodeChildren = [];
                             }
 
-                            ProperSon?.Add(ProjectNodeToProjectNodeInternal(thenode));
+                            betweenNodeChildren?.Add(ProjectNodeToProjectNodeInternal(thenode));
 
-                            (forAdd1 as ProjectNodeInternalInstanced)?.SetNodes(ProperSon != null ? ProperSon.AsEnumerable() : null);
-                            if (!RetPorjectList.Contains((forAdd1 ?? new ProjectNodeInternalStandart
+                            (betweenNode as ProjectNodeInternalInstanced)?.SetNodes(betweenNodeChildren != null ? betweenNodeChildren.AsEnumerable() : null);
+                            if (!RetProjectList.Contains((betweenNode ?? new ProjectNodeInternalStandart
                             {
                                 Id = "nono",
                                 InstanceNumber = 1,
@@ -2283,7 +2283,7 @@ namespace SourceGenerator.Domain.SourcesGen
                                 Nodes = [],
                             })))
                             {
-                                RetPorjectList.Add((forAdd1 ?? new ProjectNodeInternalStandart
+                                RetProjectList.Add((betweenNode ?? new ProjectNodeInternalStandart
                                 {
                                     Id = "nono",
                                     InstanceNumber = int.MaxValue,
@@ -2292,14 +2292,14 @@ namespace SourceGenerator.Domain.SourcesGen
                                 }));
                             }
 
-                            if ((forAdd1 as ProjectNodeInternalInstanced)?.Nodes == null)
+                            if ((betweenNode as ProjectNodeInternalInstanced)?.Nodes == null)
                             {
                                 continue;
                             }
 
-                            foreach (ProjectNodeInternal OneNode in (forAdd1 as ProjectNodeInternalInstanced)?.Nodes ?? [])
+                            foreach (ProjectNodeInternal OneNode in (betweenNode as ProjectNodeInternalInstanced)?.Nodes ?? [])
                             {
-                                OneNode?.SetParent(forAdd1);
+                                OneNode?.SetParent(betweenNode);
                             }
 
                             DeleteFromProjectList.Add(thenode);
@@ -2314,7 +2314,7 @@ namespace SourceGenerator.Domain.SourcesGen
                 _ = projectLeafs.Remove(OneDeleting);
             }
 
-            return RetPorjectList;
+            return RetProjectList;
         }
 
         /// <summary>

@@ -71,10 +71,10 @@ namespace SourceGenerator.Domain.SourcesGen
 						Index = ((SourceGeneratorLeafVisitor)visitor).GetUpperChannelIndex(currentProjectNode.Id) + 1;
 						FlagFirstPassive = true;
 					}
-					var ret2 = VisitAll(target, subNode, visitor, sectionsList, IsPassive, ref ChannelsInSlave, ref Index);
-					sectionsList.AddRange(ret2);
+					var subSections = VisitAll(target, subNode, visitor, sectionsList, IsPassive, ref ChannelsInSlave, ref Index);
+					sectionsList.AddRange(subSections);
 
-					totalSectionsList.AddRange(ret2);
+					totalSectionsList.AddRange(subSections);
 				}
 			}
 			// An active node restarts numbering before its own Accept. A passive node keeps the

@@ -31,25 +31,25 @@ public sealed class TargetServices
         if (!UpperIds.Contains(connector?.Id)) return false;
         if (GetById(TargetComponents, lowerId )== null) return false;
         // A connector without a connections group falls back to the group name "nonono".
-        var do_it = GetByGroup(TargetComponents, connector?.ConnectionsGroup ?? "nonono", true);
-        if (do_it == null) return false;
+        var groupMembers = GetByGroup(TargetComponents, connector?.ConnectionsGroup ?? "nonono", true);
+        if (groupMembers == null) return false;
 
-        return do_it.Any(x => x.Leaf.Component.Id == lowerId);
+        return groupMembers.Any(x => x.Leaf.Component.Id == lowerId);
     }
     
     public static string TakeLink(string upperId, string lowerId, IEnumerable<TargetLeafAndTemlates> TargetComponents, out bool is_passive, out string? lowerConnectionName, out bool Visible)
     {
-        var UpperIds = (GetById(TargetComponents, upperId) ?? throw new SourceGeneratorException(string.Format(Strings.NoLowerOrUpperLinks, "upper", upperId))).Leaf.Component.Connectors;
-        if (UpperIds == null) throw new SourceGeneratorException(string.Format(Strings.NoLowerOrUpperLinks, "upper", upperId));
-        var LowerM = GetById(TargetComponents, lowerId) ?? throw new SourceGeneratorException(string.Format(Strings.NoLowerOrUpperLinks, "lower", lowerId));
-        var lowerGroup = LowerM.Leaf.Component.Groups ?? (new List<string>()).AsEnumerable();
+        var upperConnectors = (GetById(TargetComponents, upperId) ?? throw new SourceGeneratorException(string.Format(Strings.NoLowerOrUpperLinks, "upper", upperId))).Leaf.Component.Connectors;
+        if (upperConnectors == null) throw new SourceGeneratorException(string.Format(Strings.NoLowerOrUpperLinks, "upper", upperId));
+        var lowerComponent = GetById(TargetComponents, lowerId) ?? throw new SourceGeneratorException(string.Format(Strings.NoLowerOrUpperLinks, "lower", lowerId));
+        var lowerGroup = lowerComponent.Leaf.Component.Groups ?? (new List<string>()).AsEnumerable();
         // Takes the first connector of the upper component that accepts the lower one: its default
         // component is the lower id, or it has no default, the lower component lists its group, or
         // the lower id is in that group.
         var connectorForSelect = 
-            UpperIds.FirstOrDefault(connectorForSelect => {
+            upperConnectors.FirstOrDefault(connectorForSelect => {
                 if (connectorForSelect == null) return false;
-                var do_it = GetByGroup(TargetComponents, connectorForSelect?.ConnectionsGroup ?? "nonono", true);
+                var groupMembers = GetByGroup(TargetComponents, connectorForSelect?.ConnectionsGroup ?? "nonono", true);
                 if (!string.IsNullOrEmpty(connectorForSelect?.ConnectedByDefaultComponentID) ||
                     lowerGroup == null || !lowerGroup.Contains(
                         connectorForSelect?.ConnectionsGroup)
@@ -57,8 +57,8 @@ public sealed class TargetServices
                 {
                     if (connectorForSelect?.ConnectedByDefaultComponentID != lowerId)
                     {
-                        if (do_it == null) return false;
-                        return do_it.Any(x => x.Leaf.Component.Id == lowerId);
+                        if (groupMembers == null) return false;
+                        return groupMembers.Any(x => x.Leaf.Component.Id == lowerId);
                     }
                 }
                 return true;
@@ -263,8 +263,8 @@ public sealed class TargetServices
                         else if (component.FullName.StartsWith("code/") ||
                                  !component.FullName.Contains('/'))
                         {
-                            var ExtensionTEST = Path.GetExtension(component.FullName);
-                            if (ExtensionTEST == ".st" || ExtensionTEST == ".sth")
+                            var extension = Path.GetExtension(component.FullName);
+                            if (extension == ".st" || extension == ".sth")
                             {
                                 using StreamReader s_reader = new StreamReader(componentStream);
 
@@ -293,7 +293,7 @@ public sealed class TargetServices
                                 SourceGenFileEnum.TEMPLATE
                             };
 
-                            IEnumerable<ComponentSourceContent> FrAll(SourceGenFileEnum OneDocumentFileEntry)
+                            IEnumerable<ComponentSourceContent> FilesOfKind(SourceGenFileEnum OneDocumentFileEntry)
                             {
                                 switch (OneDocumentFileEntry)
                                 {
@@ -354,7 +354,7 @@ public sealed class TargetServices
                             LoadingTree.Add(new TargetLeafAndTemlates()
                             {
                                 Leaf = targetLeaf ?? throw new SourceGeneratorException(string.Format(Strings.UnknownFileContentOfTarget, component.FullName, "NullTarget")),
-                                FilesContent = LangSet.SelectMany(FrAll).ToList().AsReadOnly()
+                                FilesContent = LangSet.SelectMany(FilesOfKind).ToList().AsReadOnly()
                             });
                         }
                     }
