@@ -16,17 +16,17 @@ namespace SourceGenerator.Infrastructure
         /// </summary>
         public static IEnumerable<string> Repeated(this IEnumerable<string> source)
         {
-            Dictionary<string, int> CountInstancses = [];
+            Dictionary<string, int> CountInstances = [];
             foreach (string OneString in source ?? [])
             {
-                if (!CountInstancses.TryGetValue(OneString, out int CountInstance))
+                if (!CountInstances.TryGetValue(OneString, out int CountInstance))
                 {
-                    CountInstancses.Add(OneString, 1);
+                    CountInstances.Add(OneString, 1);
                     continue;
                 }
                 else
                 {
-                    CountInstancses[OneString] = CountInstance + 1;
+                    CountInstances[OneString] = CountInstance + 1;
                     yield return OneString;
                 }
             }

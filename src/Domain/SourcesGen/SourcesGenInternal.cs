@@ -2251,9 +2251,8 @@ namespace SourceGenerator.Domain.SourcesGen
                     if (BetweenComponent != null)
                     {
                         //берём кто отвечает 1000000_2_1, возвращает 1000000_2, чтобы проверить,  потомсу что они тоже могут проткунуть связь
-                        bool even; string? op; bool load_as_single_task_component;
                         if (TargetServices.CanDirectLink(CurrentRoot.Leaf.Component.Id, connector, BetweenComponent?.Leaf.Component.Id ?? "::nonono", TargetLeafsData) &&
-                            TargetServices.TakeLink(CurrentRoot.Leaf.Component.Id, BetweenComponent?.Leaf.Component.Id ?? "::nonono", TargetLeafsData, out even, out op, out load_as_single_task_component) != "")
+                            TargetServices.TakeLink(CurrentRoot.Leaf.Component.Id, BetweenComponent?.Leaf.Component.Id ?? "::nonono", TargetLeafsData, out _, out _, out _) != "")
                         {
                             //даже если он есть мы добавим еще одного будет не определен при номере инстанса 1000000 ct version, for dxception
                             ProjectNodeInternal? existingBetweenNode = RetProjectList.Where(x => x.Id == BetweenComponent?.Leaf.Component.Id).FirstOrDefault();

@@ -55,14 +55,14 @@ namespace SourceGenerator.Domain.SourcesGen
                     case 1:
                         if (IsSigned)
                         {
-                            if (!sbyte.TryParse(value, out sbyte sdt)) sdt = (sbyte)0x00;
+                            if (!sbyte.TryParse(value, out sbyte sdt)) sdt = 0x00;
                             // The unchecked cast keeps the two's complement bits, so -1 becomes
                             // 16#FF.
                             input = new byte[] { unchecked((byte)sdt) };
                         }
                         else
                         {
-                            if (!byte.TryParse(value, out byte bdt)) bdt = (byte)0x00;
+                            if (!byte.TryParse(value, out byte bdt)) bdt = 0x00;
                             input = new byte[] { bdt };
                         }
                         AlldictVariable["bytecode(0)." + SourceForPrefix] = "16#" + Convert.ToHexString(input);
