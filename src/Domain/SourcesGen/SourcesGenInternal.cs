@@ -1542,10 +1542,6 @@ namespace SourceGenerator.Domain.SourcesGen
 
             ArgumentNullException.ThrowIfNull(AllComponentsSectionsList);
 
-            var actual_keys = new Dictionary<string, string>()
-            {
-                { "path_to_file", "" }
-            };
             string? debug = null;
 
             _ = enviroment?.TryGetValue("debug", out debug);
@@ -1680,9 +1676,9 @@ namespace SourceGenerator.Domain.SourcesGen
                 {
                     path = "";
                 }
-                // Each worker takes its own copy of actual_keys, so files in other folders can't
-                // change its path_to_file.
-                var file_keys = new Dictionary<string, string>(actual_keys) { ["path_to_file"] = path };
+                // Each worker builds its own path_to_file key, so files in other folders can't
+                // change it.
+                var file_keys = new Dictionary<string, string>() { { "path_to_file", path } };
                 CodevValue = ReplaceTemplate2Value(CodevValue, file_keys.AsReadOnly(), token);
 
                 //Check if not replaced
